@@ -1,3 +1,8 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using SIPSorcery.Net;
+
 namespace CydeDor.Wifi;
 
 static class CloudPairing
@@ -21,6 +26,89 @@ static class CloudPairing
             throw new ArgumentException("Use an HTTPS address for the pairing service.");
 
         return value;
+    }
+
+    /// <summary>
+    /// Opens a room on the pairing service, shows its link and answers the phones that the service
+    /// relays, one at a time, until stopping. The room is deleted however it ends.
+    /// </summary>
+    internal static async Task Share(Uri signal, Uri receiver, string? token, bool testTone,
+        Action<string> showLink, CancellationToken stopping)
+    {
+        if (token is null && RequiresAccount(signal)) throw new AccountRequiredException();
+        using var http = new HttpClient { BaseAddress = signal };
+        Credentials? credentials;
+        using (var create = new HttpRequestMessage(HttpMethod.Post, "rooms"))
+        {
+            if (token is not null) create.Headers.Authorization = new("Bearer", token);
+            using var response = await http.SendAsync(create, stopping);
+            if (response.StatusCode == HttpStatusCode.Unauthorized) throw new AccountRequiredException();
+            if (response.StatusCode == HttpStatusCode.PaymentRequired) throw new PaidPlanRequiredException();
+            response.EnsureSuccessStatusCode();
+            credentials = await response.Content.ReadFromJsonAsync<Credentials>(stopping);
+        }
+        if (credentials is null || !ValidKey(credentials.HostKey) || !ValidKey(credentials.ListenKey))
+            throw new InvalidDataException();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", credentials.HostKey);
+        var room = "rooms/" + Uri.EscapeDataString(credentials.Id);
+        var listener = new OneListener(IPAddress.Any, testTone, stopping);
+        try
+        {
+            showLink($"{receiver.AbsoluteUri}#{credentials.Id}.{credentials.ListenKey}");
+            (Guid Id, string Path, bool IceDone)? session = null;
+            while (true)
+            {
+                await Task.Delay(500, stopping);
+                var request = (await http.GetFromJsonAsync<RoomState>(room, stopping))?.Request;
+                if (session is not { } held)
+                {
+                    if (request is null || request.Answered) continue;
+                    var path = $"{room}/requests/{Uri.EscapeDataString(request.Id)}";
+                    var ice = await http.GetFromJsonAsync<IceSettings>(room + "/ice", stopping);
+                    List<RTCIceServer> servers = [.. (ice?.IceServers ?? []).Select(server => new RTCIceServer
+                        { urls = string.Join(",", server.Urls), username = server.Username, credential = server.Credential })];
+                    Answer? answer;
+                    try
+                    {
+                        answer = await listener.Answer(request.Sdp, stopping, servers,
+                            credentials.Trickle && request.Trickle ? request.PhoneIce : null);
+                    }
+                    catch (Exception ex) when (ex is InvalidDataException ||
+                        ex is OperationCanceledException && !stopping.IsCancellationRequested)
+                    {
+                        // The room waits for the next phone.
+                        await Delete(http, path, stopping);
+                        continue;
+                    }
+                    if (answer is null) continue;
+                    session = (answer.Id, path, !(credentials.Trickle && request.Trickle));
+                    using var posted = await http.PostAsJsonAsync(path + "/answer", answer, stopping);
+                    posted.EnsureSuccessStatusCode();
+                }
+                else if (!listener.IsActive(held.Id))
+                {
+                    // The request goes with its session, so the next phone can come.
+                    await Delete(http, held.Path, stopping);
+                    session = null;
+                }
+                else if (request is null || held.Path != $"{room}/requests/{Uri.EscapeDataString(request.Id)}")
+                {
+                    listener.Stop(held.Id);
+                }
+                else if (!held.IceDone && listener.ExchangeIce(held.Id, request.PhoneIce) is { } local)
+                {
+                    using var put = await http.PutAsJsonAsync(held.Path + "/ice", local, stopping);
+                    put.EnsureSuccessStatusCode();
+                    session = held with { IceDone = local.Complete && request.PhoneIce.Complete };
+                }
+            }
+        }
+        finally
+        {
+            // However sharing ends, the link stops working.
+            listener.Dispose();
+            await Delete(http, room, CancellationToken.None);
+        }
     }
 
     /// <summary>
