@@ -7,7 +7,7 @@ namespace CydeDor.Wifi;
 
 static class CloudPairing
 {
-    const string ProductionSignal = "https://api.cydedor.example";
+    const string ProductionSignal = "https://api.cydedor.com";
 
     /// <summary>
     /// Only scheme, host and port are compared, ignoring case and path.
