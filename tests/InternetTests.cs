@@ -36,6 +36,7 @@ public class InternetTests
             Assert.Equal(0, await phone.Exit());
             Assert.Contains("Tone: 440 Hz", phone.Output);
         }
+        await program.Line("^Phone session ended.$");
         program.Interrupt();
         Assert.Equal(0, await program.Exit());
         using var late = await http.PostAsJsonAsync($"rooms/{room}/requests", new { sdp = "v=0\r\n", trickle = true });

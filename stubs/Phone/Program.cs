@@ -24,7 +24,7 @@ socket.Bind(new IPEndPoint(local, 0));
 var port = ((IPEndPoint)socket.LocalEndPoint!).Port;
 var candidate = $"candidate:1 1 udp 2130706431 {local} {port} typ host";
 string[] formats = args.Contains("--pcmu") ? ["0"] : ["111", "0"];
-var offer = string.Join("\r\n", ["v=0", $"o=- 1 1 IN IP4 {local}", "s=-", "t=0 0", $"c=IN IP4 {local}",
+var offer = string.Join("\r\n", ["v=0", $"o=- 1 1 IN IP4 {local}", "s=-", $"c=IN IP4 {local}", "t=0 0",
     $"m=audio {port} RTP/AVP {string.Join(' ', formats)}", "a=rtpmap:111 opus/48000/2", "a=rtpmap:0 PCMU/8000",
     "a=recvonly"]) + "\r\n";
 

@@ -148,8 +148,8 @@ public sealed class RTCPeerConnection : IDisposable {
     public RTCSessionDescriptionInit createAnswer(object? options) {
         var channels = format.ChannelCount > 1 ? $"/{format.ChannelCount}" : "";
         var candidates = iceGatheringState == RTCIceGatheringState.complete ? [$"a=candidate:{local}"] : Array.Empty<string>();
-        string[] lines = ["v=0", $"o=- {ssrc} 1 IN IP4 {local.EndPoint.Address}", "s=-", "t=0 0",
-            $"c=IN IP4 {local.EndPoint.Address}", $"m=audio {local.EndPoint.Port} RTP/AVP {format.FormatID}",
+        string[] lines = ["v=0", $"o=- {ssrc} 1 IN IP4 {local.EndPoint.Address}", "s=-",
+            $"c=IN IP4 {local.EndPoint.Address}", "t=0 0", $"m=audio {local.EndPoint.Port} RTP/AVP {format.FormatID}",
             $"a=rtpmap:{format.FormatID} {format.Name}/{format.RtpClockRate}{channels}", "a=sendonly",
             .. candidates, "a=end-of-candidates"];
         return new() { type = RTCSdpType.answer, sdp = string.Join("\r\n", lines) + "\r\n" };
