@@ -54,7 +54,7 @@ static class CloudPairing
         try
         {
             showLink($"{receiver.AbsoluteUri}#{credentials.Id}.{credentials.ListenKey}");
-            (Guid Id, string Path, bool IceDone)? session = null;
+            (Guid Id, string Request, bool IceDone)? session = null;
             while (true)
             {
                 await Task.Delay(500, stopping);
@@ -62,7 +62,6 @@ static class CloudPairing
                 if (session is not { } held)
                 {
                     if (request is null || request.Answered) continue;
-                    var path = $"{room}/requests/{Uri.EscapeDataString(request.Id)}";
                     var ice = await http.GetFromJsonAsync<IceSettings>(room + "/ice", stopping);
                     List<RTCIceServer> servers = [.. (ice?.IceServers ?? []).Select(server => new RTCIceServer
                         { urls = string.Join(",", server.Urls), username = server.Username, credential = server.Credential })];
@@ -76,27 +75,27 @@ static class CloudPairing
                         ex is OperationCanceledException && !stopping.IsCancellationRequested)
                     {
                         // The room waits for the next phone.
-                        await Delete(http, path, stopping);
+                        await Delete(http, RequestPath(request.Id), stopping);
                         continue;
                     }
                     if (answer is null) continue;
-                    session = (answer.Id, path, !(credentials.Trickle && request.Trickle));
-                    using var posted = await http.PostAsJsonAsync(path + "/answer", answer, stopping);
+                    session = (answer.Id, request.Id, !(credentials.Trickle && request.Trickle));
+                    using var posted = await http.PostAsJsonAsync(RequestPath(request.Id) + "/answer", answer, stopping);
                     posted.EnsureSuccessStatusCode();
                 }
                 else if (!listener.IsActive(held.Id))
                 {
                     // The request goes with its session, so the next phone can come.
-                    await Delete(http, held.Path, stopping);
+                    await Delete(http, RequestPath(held.Request), stopping);
                     session = null;
                 }
-                else if (request is null || held.Path != $"{room}/requests/{Uri.EscapeDataString(request.Id)}")
+                else if (request?.Id != held.Request)
                 {
                     listener.Stop(held.Id);
                 }
                 else if (!held.IceDone && listener.ExchangeIce(held.Id, request.PhoneIce) is { } local)
                 {
-                    using var put = await http.PutAsJsonAsync(held.Path + "/ice", local, stopping);
+                    using var put = await http.PutAsJsonAsync(RequestPath(held.Request) + "/ice", local, stopping);
                     put.EnsureSuccessStatusCode();
                     session = held with { IceDone = local.Complete && request.PhoneIce.Complete };
                 }
@@ -108,6 +107,8 @@ static class CloudPairing
             listener.Dispose();
             await Delete(http, room, CancellationToken.None);
         }
+
+        string RequestPath(string id) => $"{room}/requests/{Uri.EscapeDataString(id)}";
     }
 
     /// <summary>
