@@ -115,10 +115,11 @@ if (args.Contains("--internet"))
 
 var address = OptionValue("--ip");
 var portOption = OptionValue("--port");
-var bind = address is null ? eligible.FirstOrDefault().Address : IPAddress.Parse(address);
+var bind = address is null ? eligible.FirstOrDefault().Address
+    : IPAddress.TryParse(address, out var parsed) ? parsed : null;
 // A missing --ip falls back to the first eligible address, Wi-Fi first. With no eligible adapter,
-// FirstOrDefault yields a default tuple whose Address is null, so the same check rejects it. An
-// explicit --ip must also be one of the eligible addresses.
+// FirstOrDefault yields a default tuple whose Address is null, so the same check rejects it, as it
+// does an --ip that is not an address. An explicit --ip must also be one of the eligible addresses.
 if (bind is null || !eligible.Any(entry => entry.Address.Equals(bind)))
 {
     Console.Error.WriteLine(
