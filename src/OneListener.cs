@@ -9,10 +9,7 @@ using SIPSorceryMedia.Abstractions;
 using System.Net;
 using System.Text.RegularExpressions;
 
-sealed class OneListener(IPAddress bind, bool testTone, CancellationToken stopping) : IDisposable {
-    IPAddress bindAddress = bind;
-    bool useTestTone = testTone;
-    CancellationToken stoppingToken = stopping;
+sealed class OneListener(IPAddress bindAddress, bool useTestTone, CancellationToken stoppingToken) : IDisposable {
     const int OpusSampleRate = 48_000, PcmuSampleRate = 8_000, FrameMilliseconds = 20, OpusChannels = 2, MaxOpusPacketBytes = 1275;
     readonly object gate = new();
     Session? active;
