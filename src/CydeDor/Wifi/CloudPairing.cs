@@ -118,9 +118,9 @@ static class CloudPairing
         value.All(c => c is >= '0' and <= '9' or >= 'a' and <= 'f');
     static async Task Delete(HttpClient http, string path, CancellationToken token)
     {
-        using var r = await http.DeleteAsync(path, token);
+        using var response = await http.DeleteAsync(path, token);
         // A room that is already gone counts as deleted, so only other failure codes throw.
-        if (r.StatusCode != System.Net.HttpStatusCode.NotFound) r.EnsureSuccessStatusCode();
+        if (response.StatusCode != HttpStatusCode.NotFound) response.EnsureSuccessStatusCode();
     }
     sealed record Credentials(string Id, string HostKey, string ListenKey, bool Trickle);
     sealed record RoomState(ListeningRequest? Request);
